@@ -251,19 +251,19 @@ public sealed class MainForm : Form
                 stream.Position = 0;
                 // FileMode.Create rewrites the page on every start, so the copy always matches the
                 // embedded one.
-                await using var file = new System.IO.FileStream(htmlPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read, 64 * 1024, System.IO.FileOptions.Asynchronous | System.IO.FileOptions.SequentialScan);
+                using var file = new System.IO.FileStream(htmlPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read, 64 * 1024, System.IO.FileOptions.Asynchronous | System.IO.FileOptions.SequentialScan);
                 await stream.CopyToAsync(file);
             }
 
             var iconPath = System.IO.Path.Combine(appRoot, "STO_Keybind_Manager.ico");
-            await using (var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("STOKeybindManager.STO_Keybind_Manager.ico"))
+            using (var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("STOKeybindManager.STO_Keybind_Manager.ico"))
             {
                 // The icon is copied only when missing or of a different length. A changed file of
                 // the same length is not replaced.
                 if (iconStream != null && (!System.IO.File.Exists(iconPath) || new System.IO.FileInfo(iconPath).Length != iconStream.Length))
                 {
                     iconStream.Position = 0;
-                    await using var file = new System.IO.FileStream(iconPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read, 16 * 1024, System.IO.FileOptions.Asynchronous | System.IO.FileOptions.SequentialScan);
+                    using var file = new System.IO.FileStream(iconPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read, 16 * 1024, System.IO.FileOptions.Asynchronous | System.IO.FileOptions.SequentialScan);
                     await iconStream.CopyToAsync(file);
                 }
             }
@@ -295,7 +295,7 @@ public sealed class MainForm : Form
                 var targetPath =
                     System.IO.Path.Combine(soundsDir, soundFile);
 
-                await using var soundStream =
+                using var soundStream =
                     Assembly.GetExecutingAssembly()
                     .GetManifestResourceStream(resourceName);
 
@@ -308,7 +308,7 @@ public sealed class MainForm : Form
                 {
                     soundStream.Position = 0;
 
-                    await using var file =
+                    using var file =
                         new System.IO.FileStream(
                             targetPath,
                             System.IO.FileMode.Create,
@@ -334,7 +334,7 @@ public sealed class MainForm : Form
 
             if (System.IO.File.Exists(iconPath))
             {
-                await using var iconFileStream = new System.IO.FileStream(iconPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                using var iconFileStream = new System.IO.FileStream(iconPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 Icon = new Icon(iconFileStream);
             }
 

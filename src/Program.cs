@@ -318,6 +318,221 @@ $('header').addEventListener('mousedown',e=>{if(e.button===0)window.chrome?.webv
 window.chrome?.webview?.addEventListener('message',ev=>{const m=ev.data||{};if(m.type==='reset'){totalDamage=0;totalHeal=0;crit=0;count=0;started=Date.now();$('feed').innerHTML='';$('target').textContent='NO ACTIVE TARGET';update()}else if(m.type==='events'){(m.events||[]).forEach(add);update()}else if(m.type==='state'){$('status').textContent=m.paused?'PAUSED / FROZEN':(m.clickThrough?'MONITORING · CLICK-THROUGH':'MONITORING · ACTIVE');$('status').className=m.paused?'paused':''}});setInterval(update,1000);update();
 </script></body></html>";
     }
+    public sealed class ChatTranslatorOverlayForm : Form
+    {
+        readonly WebView2 webView = new() { Dock = DockStyle.Fill };
+        readonly CoreWebView2Environment? environment;
+        bool coreReady;
+        bool clickThrough;
+        bool paused;
+        bool showOriginal;
+        readonly List<ChatMessage> pending = new();
+
+        public bool Paused => paused;
+        public bool IsCoreReady => coreReady && webView.CoreWebView2 != null;
+        public event Action? CoreReady;
+        public bool ClickThrough => clickThrough;
+        /// <summary>
+        /// Values are clamped to 0.25 through 1.0, as on the battlelog overlay.
+        /// </summary>
+        public double OverlayOpacity { get => Opacity; set => Opacity = Math.Clamp(value, 0.25, 1.0); }
+        readonly Panel resizeGrip;
+        bool resizing;
+        Point resizeStartScreen;
+        Size resizeStartSize;
+
+        [DllImport("user32.dll")] static extern bool ReleaseCapture();
+        [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+        [DllImport("user32.dll", SetLastError = true)] static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+        [DllImport("user32.dll", SetLastError = true)] static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
+        const int WM_NCLBUTTONDOWN = 0xA1;
+        const int HTCAPTION = 0x2;
+
+        public ChatTranslatorOverlayForm(CoreWebView2Environment? sharedEnvironment = null)
+        {
+            environment = sharedEnvironment;
+            Text = "STO Chat Translator";
+            FormBorderStyle = FormBorderStyle.None;
+            TopMost = true;
+            ShowInTaskbar = true;
+            ShowIcon = false;
+            StartPosition = FormStartPosition.Manual;
+            Size = new Size(480, 500);
+            // The same floor MainForm applies to stored chat overlay sizes.
+            MinimumSize = new Size(320, 300);
+            BackColor = Color.FromArgb(7, 9, 16);
+            Padding = Padding.Empty;
+            Controls.Add(webView);
+            resizeGrip = new Panel { Size = new Size(18,18), Anchor = AnchorStyles.Bottom | AnchorStyles.Right, BackColor = Color.Transparent, Cursor = Cursors.SizeNWSE };
+            resizeGrip.Location = new Point(ClientSize.Width-resizeGrip.Width, ClientSize.Height-resizeGrip.Height);
+            resizeGrip.Paint += (_,e)=>{using var pen=new Pen(Color.FromArgb(150,190,120,235),1.5f);
+                for(int i=4;i<=14;i+=4)e.Graphics.DrawLine(pen,resizeGrip.Width-i,resizeGrip.Height-2,resizeGrip.Width-2,resizeGrip.Height-i);};
+            resizeGrip.MouseDown += ResizeGripMouseDown; resizeGrip.MouseMove += ResizeGripMouseMove; resizeGrip.MouseUp += ResizeGripMouseUp;
+            Controls.Add(resizeGrip);
+            Resize += (_,_)=>{ if(!resizeGrip.IsDisposed) resizeGrip.BringToFront(); };
+
+            Load += async (_, _) =>
+            {
+                try
+                {
+                    if (environment != null)
+                        await webView.EnsureCoreWebView2Async(environment);
+                    else
+                        await webView.EnsureCoreWebView2Async();
+                    webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
+                    webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
+                    webView.CoreWebView2.WebMessageReceived += WebMessageReceived;
+                    webView.CoreWebView2.NavigateToString(Html);
+                    coreReady = true;
+                    SendOverlayState();
+                    CoreReady?.Invoke();
+                }
+                catch (Exception ex)
+                {
+                    coreReady = false;
+                    var fallback = new Label
+                    {
+                        Dock = DockStyle.Fill,
+                        TextAlign = ContentAlignment.MiddleCenter,
+                        ForeColor = Color.FromArgb(220, 180, 235),
+                        BackColor = Color.FromArgb(7, 9, 16),
+                        Font = new Font("Segoe UI", 10, FontStyle.Bold),
+                        Text = "CHAT TRANSLATOR\n\nWebView2 konnte nicht initialisiert werden.\n" + ex.Message
+                    };
+                    Controls.Add(fallback);
+                    fallback.BringToFront();
+                }
+            };
+        }
+
+        void ResizeGripMouseDown(object? sender, MouseEventArgs e)
+        {
+            if (e.Button!=MouseButtons.Left || clickThrough) return;
+            resizing=true; resizeStartScreen=Cursor.Position; resizeStartSize=Size;
+            resizeGrip.Capture=true;
+        }
+
+        void ResizeGripMouseMove(object? sender, MouseEventArgs e)
+        {
+            if (!resizing || clickThrough) return;
+            Point p=Cursor.Position;
+            Width=Math.Max(MinimumSize.Width, resizeStartSize.Width+p.X-resizeStartScreen.X);
+            Height=Math.Max(MinimumSize.Height, resizeStartSize.Height+p.Y-resizeStartScreen.Y);
+        }
+
+        void ResizeGripMouseUp(object? sender, MouseEventArgs e)
+        {
+            if(e.Button!=MouseButtons.Left)return;
+            resizing=false; resizeGrip.Capture=false; SaveLayoutRequested?.Invoke();
+        }
+
+        public event Action? SaveLayoutRequested;
+
+        public void BeginNativeDrag()
+        {
+            if (clickThrough || IsDisposed) return;
+            ReleaseCapture();
+            TopMost = true;
+            SendMessage(Handle, WM_NCLBUTTONDOWN, new IntPtr(HTCAPTION), IntPtr.Zero);
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            const int WM_NCHITTEST = 0x84, HTCLIENT = 1, HTCAPTION = 2, HTBOTTOMRIGHT=17;
+            if (m.Msg == WM_NCHITTEST)
+            {
+                if (clickThrough) { m.Result = (IntPtr)(-1); return; }
+                var p = PointToClient(Cursor.Position);
+                if (p.X >= ClientSize.Width - 22 && p.Y >= ClientSize.Height - 22) { m.Result=(IntPtr)HTBOTTOMRIGHT; return; }
+                // The top 48 pixels match the header height in the page CSS.
+                m.Result = (IntPtr)(p.Y >= 0 && p.Y <= 48 ? HTCAPTION : HTCLIENT);
+                return;
+            }
+            base.WndProc(ref m);
+        }
+        protected override CreateParams CreateParams { get { var cp = base.CreateParams; if (clickThrough) cp.ExStyle |= 0x20; return cp; } }
+        public void SetClickThrough(bool value)
+        {
+            clickThrough = value;
+            if (IsHandleCreated)
+            {
+                // GWL_EXSTYLE with WS_EX_NOACTIVATE, and WS_EX_TRANSPARENT while click-through is on.
+                int ex = GetWindowLong(Handle, -20) | 0x08000000;
+                SetWindowLong(Handle, -20, value ? (ex | 0x20) : (ex & ~0x20));
+            }
+            resizeGrip.Visible=!value;
+            SendOverlayState();
+        }
+        public void SetShowOriginal(bool value)
+        {
+            showOriginal = value;
+            SendOverlayState();
+        }
+        public void SetPaused(bool value)
+        {
+            // Paused is cleared before the flush, so AddMessages sends the kept messages in their
+            // order instead of keeping them again.
+            if (paused && !value)
+            {
+                paused = false;
+                if (pending.Count > 0)
+                {
+                    var list = pending.ToArray(); pending.Clear(); AddMessages(list);
+                }
+                SendOverlayState(); return;
+            }
+            paused = value; SendOverlayState();
+        }
+        public void ResetSession()
+        {
+            pending.Clear();
+            if (webView.CoreWebView2 != null) webView.CoreWebView2.PostWebMessageAsJson("{\"type\":\"reset\"}");
+        }
+        public void AddMessages(IEnumerable<ChatMessage> messages)
+        {
+            var batch = messages.ToArray(); if (batch.Length == 0) return;
+            if (paused) { pending.AddRange(batch); return; }
+            if (webView.CoreWebView2 == null) return;
+            // ChatMessage serializes with its C# property names, which the page script reads.
+            webView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "messages", messages = batch }));
+        }
+        void SendOverlayState()
+        {
+            if (webView.CoreWebView2 == null) return;
+            webView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { type="state", paused, clickThrough, showOriginal }));
+        }
+        void WebMessageReceived(object? s, CoreWebView2WebMessageReceivedEventArgs e)
+        {
+            try
+            {
+                using var d = JsonDocument.Parse(e.WebMessageAsJson);
+                var t = d.RootElement.GetProperty("type").GetString();
+                if (t == "hide") Hide();
+                else if (t == "pause") SetPaused(!paused);
+                else if (t == "drag") BeginNativeDrag();
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// The page keeps the 60 newest messages, newest at the bottom. The original line shows
+        /// under the translation only while show-original is on and the two differ.
+        /// </summary>
+        static readonly string Html = @"<!doctype html><html><head><meta charset='utf-8'><style>
+*{box-sizing:border-box}html,body{margin:0;width:100%;height:100%;overflow:hidden;background:#070910;color:#eee;font-family:'Segoe UI',Arial,sans-serif}
+body{display:flex;flex-direction:column;background:radial-gradient(circle at 50% 0%,rgba(142,66,255,.18),transparent 48%),linear-gradient(180deg,#0c0a13,#05060a)}
+.header{height:48px;flex:0 0 48px;padding:8px 12px;border-bottom:1px solid #39225a;background:rgba(13,9,22,.94);display:flex;align-items:center;gap:10px;cursor:move;user-select:none}.title{font-size:12px;font-weight:900;letter-spacing:1.8px;color:#e9dcf8}.sub{font:8px Consolas;color:#857895;letter-spacing:1px;margin-top:2px}.paused{color:#ffbf75}
+.feed{flex:1 1 auto;min-height:0;overflow:auto;padding:8px 10px;display:flex;flex-direction:column;gap:5px}.row{padding:6px 8px;border:1px solid #241a31;border-left:3px solid #8e42ff;border-radius:7px;background:rgba(12,10,17,.78)}
+.row.npc{border-left-color:#d9a441}.row.system{border-left-color:#5f8fd8;opacity:.85}.row.emote{border-left-color:#62e4a4;font-style:italic}.meta{font:8px Consolas;color:#786c82}.meta b{color:#cf91ff}.text{font-size:12px;color:#eadff5;margin-top:2px}.orig{display:none;font-size:10px;color:#857895;margin-top:2px}body.showOriginal .orig{display:block}
+</style></head><body><div class='header' id='header'><div><div class='title'>CHAT TRANSLATOR</div><div class='sub' id='status'>WAITING FOR CHAT</div></div></div><div class='feed' id='feed'></div>
+<script>
+const $=id=>document.getElementById(id);
+function esc(s){return String(s??'').replace(/[&<>""']/g,m=>({'&':'&amp;','<':'&lt;','>':'&gt;','""':'&quot;',""'"":'&#39;'}[m]))}
+function add(m){const row=document.createElement('div');row.className='row '+String(m.Category||'CHAT').toLowerCase();const orig=m.Original&&m.Original!==m.Translation?`<div class='orig'>${esc(m.Original)}</div>`:'';row.innerHTML=`<div class='meta'>${esc(m.Time)} · ${esc(m.ChannelName||m.Channel)} · <b>${esc(m.Sender)}</b></div><div class='text'>${esc(m.Translation||m.Original)}</div>${orig}`;$('feed').append(row);while($('feed').children.length>60)$('feed').firstChild.remove();$('feed').scrollTop=$('feed').scrollHeight}
+$('header').addEventListener('mousedown',e=>{if(e.button===0)window.chrome?.webview?.postMessage({type:'drag'})});
+window.chrome?.webview?.addEventListener('message',ev=>{const m=ev.data||{};if(m.type==='reset')$('feed').innerHTML='';else if(m.type==='messages')(m.messages||[]).forEach(add);else if(m.type==='state'){document.body.classList.toggle('showOriginal',!!m.showOriginal);$('status').textContent=m.paused?'PAUSED':(m.clickThrough?'TRANSLATING · CLICK-THROUGH':'TRANSLATING · ACTIVE');$('status').className='sub'+(m.paused?' paused':'')}});
+</script></body></html>";
+    }
     public sealed class ChatMessage
     {
         public string Time { get; set; } = "";
