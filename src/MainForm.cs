@@ -996,7 +996,7 @@ public sealed class MainForm : Form
         if (idx < 0) return null;
         var left = line.Substring(0, idx);
         var parts = line.Substring(idx + 2).Split(',');
-        // At least 12 fields are needed because indexes 0, 5, 6, 8, 9, 10 and 11 are read.
+        // At least 12 fields are needed because indexes 0, 4, 6, 8, 9, 10 and 11 are read.
         if (parts.Length < 12) return null;
 
         string Clean(string s) => s.Trim().Trim('"');
@@ -1009,7 +1009,7 @@ public sealed class MainForm : Form
         {
             Time = left.Length > 8 ? left.Substring(left.Length - 8) : left,
             Source = Clean(parts[0]),
-            Target = Clean(parts[5]),
+            Target = Clean(parts[4]),
             Ability = Clean(parts[6]),
             Type = Clean(parts[8]),
             Flags = Clean(parts[9]),
@@ -1609,13 +1609,13 @@ public sealed class MainForm : Form
         // Padding with spaces lets the first and last words match the space-delimited entries. A
         // word directly followed by punctuation, such as "you,", does not match.
         var s = " " + text.ToLowerInvariant() + " ";
-        // Script counts run before word scoring. Two or more CJK ideographs return "zh" even when
-        // kana are also present, because "zh" is checked before "ja".
+        // Script counts run before word scoring. Kana occur only in Japanese, which nearly always
+        // holds kanji as well, so "ja" is checked before the CJK ideograph count gives "zh".
         int cjk = text.Count(c => c >= '\u4E00' && c <= '\u9FFF');
         int jp = text.Count(c => (c >= '\u3040' && c <= '\u309F') || (c >= '\u30A0' && c <= '\u30FF'));
         int ko = text.Count(c => c >= '\uAC00' && c <= '\uD7AF');
-        if (cjk >= 2) return "zh";
         if (jp >= 2) return "ja";
+        if (cjk >= 2) return "zh";
         if (ko >= 2) return "ko";
 
         var scores = new Dictionary<string, int>
