@@ -1150,10 +1150,11 @@ public sealed class MainForm : Form
         if (battlelogOverlay != null && !battlelogOverlay.IsDisposed)
         {
             var screen = Screen.PrimaryScreen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
-            battlelogOverlay.Size = new System.Drawing.Size(overlayWidth, overlayHeight);
-            battlelogOverlay.Location = new System.Drawing.Point(Math.Max(0, screen.Right - overlayWidth - 30), Math.Max(0, screen.Top + 100));
+            // Opacity and click-through go first: the Move handler saves the overlay's live values.
             battlelogOverlay.OverlayOpacity = overlayOpacity;
             battlelogOverlay.SetClickThrough(false);
+            battlelogOverlay.Size = new System.Drawing.Size(overlayWidth, overlayHeight);
+            battlelogOverlay.Location = new System.Drawing.Point(Math.Max(0, screen.Right - overlayWidth - 30), Math.Max(0, screen.Top + 100));
         }
         SaveBattlelogSettings();
         SendBattlelogUiState();
@@ -1906,10 +1907,11 @@ public sealed class MainForm : Form
         if (chatTranslatorOverlay != null && !chatTranslatorOverlay.IsDisposed)
         {
             var screen = Screen.PrimaryScreen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1920, 1080);
-            chatTranslatorOverlay.Size = new System.Drawing.Size(chatOverlayWidth, chatOverlayHeight);
-            chatTranslatorOverlay.Location = new System.Drawing.Point(Math.Max(0, screen.Right - chatOverlayWidth - 30), Math.Max(0, screen.Top + 500));
+            // Opacity and click-through go first: the Resize and Move handlers save the overlay's live values.
             chatTranslatorOverlay.OverlayOpacity = chatOverlayOpacity;
             chatTranslatorOverlay.SetClickThrough(false);
+            chatTranslatorOverlay.Size = new System.Drawing.Size(chatOverlayWidth, chatOverlayHeight);
+            chatTranslatorOverlay.Location = new System.Drawing.Point(Math.Max(0, screen.Right - chatOverlayWidth - 30), Math.Max(0, screen.Top + 500));
         }
         SaveChatTranslatorSettings();
         SendChatTranslatorUiState();
