@@ -31,10 +31,11 @@ namespace Microsoft.Web.WebView2.WinForms
         public CoreWebView2 CoreWebView2 { get; private set; } = null!;
         public double ZoomFactor { get; set; } = 1.0;
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
+            // Like the real control, the core is ready only after the caller's current work returns.
+            await Task.Yield();
             CoreWebView2 ??= new CoreWebView2(environment ?? new CoreWebView2Environment(), Show, SynchronizationContext.Current);
-            return Task.CompletedTask;
         }
 
         /// <summary>Raises WebMessageReceived as if the page had posted this JSON.</summary>
