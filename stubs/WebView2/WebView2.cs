@@ -122,10 +122,9 @@ namespace Microsoft.Web.WebView2.Core
 
         void Complete(bool isSuccess)
         {
-            // Raised after the call returns, on the thread that created the control.
-            SendOrPostCallback raise = _ => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(isSuccess));
-            if (uiContext != null) uiContext.Post(raise, null);
-            else ThreadPool.QueueUserWorkItem(_ => raise(null));
+            // Raised after the call returns, on the thread that created the control (the base
+            // context, where there is none, posts to the thread pool).
+            (uiContext ?? new SynchronizationContext()).Post(_ => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(isSuccess)), null);
         }
     }
 
@@ -143,7 +142,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2WebResourceRequest
     {
-        public string Uri { get; set; } = "";
+        public string Uri { get; } = "";
     }
 
     public sealed class CoreWebView2WebResourceResponse { }
