@@ -363,6 +363,8 @@ public sealed class MainForm : Form
             // CORS-Probleme bei file://-Ressourcen.
             webView.CoreWebView2.WebResourceRequested += async (_, args) =>
             {
+                // The deferral keeps the request waiting until the response is set after the awaits.
+                var deferral = args.GetDeferral();
                 try
                 {
                     using var client = new HttpClient();
@@ -390,6 +392,7 @@ public sealed class MainForm : Form
                     var bytes = Encoding.UTF8.GetBytes(json);
                     args.Response = webView.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(bytes), 502, "Bad Gateway", "Content-Type: application/json; charset=utf-8\r\nAccess-Control-Allow-Origin: *");
                 }
+                finally { deferral.Complete(); }
             };
 
 
@@ -935,7 +938,11 @@ public sealed class MainForm : Form
                 // read again from the start.
                 if (fs.Length < activeBattlelogPosition) activeBattlelogPosition = 0;
                 fs.Seek(activeBattlelogPosition, System.IO.SeekOrigin.Begin);
-                using var reader = new System.IO.StreamReader(fs, Encoding.UTF8, true, 8192, leaveOpen: true);
+                // Only whole lines are read: a line the game is still writing stays in the file
+                // until its newline arrives.
+                var bytes = new byte[fs.Length - activeBattlelogPosition];
+                var complete = Array.LastIndexOf(bytes, (byte)'\n', fs.Read(bytes, 0, bytes.Length) - 1) + 1;
+                using var reader = new System.IO.StreamReader(new System.IO.MemoryStream(bytes, 0, complete), Encoding.UTF8, true, 8192, leaveOpen: false);
                 var events = new List<BattlelogEvent>();
                 var lines = new List<string>();
                 string? line;
@@ -947,9 +954,9 @@ public sealed class MainForm : Form
                     var ev = ParseBattlelogLine(line);
                     if (ev != null) events.Add(ev);
                 }
-                // The offset is taken after reading to end of file, so the next Changed event
-                // continues from there.
-                activeBattlelogPosition = fs.Position;
+                // The offset moves past the last whole line, so the next Changed event continues
+                // from there.
+                activeBattlelogPosition += complete;
                 if (lines.Count > 0) SendBattlelogLiveData(path, lines, false);
                 if (events.Count > 0) battlelogOverlay?.AddEvents(events);
             }
@@ -1416,11 +1423,14 @@ public sealed class MainForm : Form
                 using var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
                 if (fs.Length < activeChatPosition) activeChatPosition = 0;
                 fs.Seek(activeChatPosition, System.IO.SeekOrigin.Begin);
-                using var reader = new System.IO.StreamReader(fs, Encoding.UTF8, true, 8192, leaveOpen: true);
+                // As for the battlelog, a line still being written waits for its newline.
+                var bytes = new byte[fs.Length - activeChatPosition];
+                var complete = Array.LastIndexOf(bytes, (byte)'\n', fs.Read(bytes, 0, bytes.Length) - 1) + 1;
+                using var reader = new System.IO.StreamReader(new System.IO.MemoryStream(bytes, 0, complete), Encoding.UTF8, true, 8192, leaveOpen: false);
                 var lines = new List<string>();
                 string? line;
                 while ((line = reader.ReadLine()) != null) if (!string.IsNullOrWhiteSpace(line)) lines.Add(line);
-                activeChatPosition = fs.Position;
+                activeChatPosition += complete;
                 // Translation runs outside the lock. The lock covers only the file read and the
                 // offset update.
                 if (lines.Count > 0) _ = TranslateAndSendChatLinesAsync(lines);

@@ -151,5 +151,11 @@ namespace Microsoft.Web.WebView2.Core
     {
         public CoreWebView2WebResourceRequest Request { get; } = new();
         public CoreWebView2WebResourceResponse? Response { get; set; }
+        public CoreWebView2Deferral GetDeferral() => new();
+    }
+
+    public sealed class CoreWebView2Deferral
+    {
+        public void Complete() { }
     }
 }
