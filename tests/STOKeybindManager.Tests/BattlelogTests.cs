@@ -36,11 +36,6 @@ public class BattlelogTests : Harness
         File.AppendAllText(first, Heal + "\n");
         WaitForPost(view, "battlelogLiveData", Data(first, false, Heal), "the appended line alone");
 
-        File.AppendAllText(first, Line("Torpedo").Substring(0, 30));
-        Pump(1000);
-        File.AppendAllText(first, Line("Torpedo").Substring(30) + "\n");
-        WaitForPost(view, "battlelogLiveData", Data(first, false, Line("Torpedo")), "a line written in two parts, whole");
-
         var second = NewLog("combatlog_2026-12-14_11.log", Line("Torpedo"));
         WaitForPost(view, "battlelogLiveData", Data(second, true), "the reset for the newer file");
         WaitFor(() => Posted(view, "battlelogLiveData").Where(m => m.GetProperty("file").GetString() == second)

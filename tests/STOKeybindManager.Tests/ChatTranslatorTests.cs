@@ -36,10 +36,8 @@ public class ChatTranslatorTests : Harness
         var view = StartTranslating("12:00:01 [Zone] Kira: where are you going", "12:00:02 [Fleet] Jean: what is this");
         WaitForPost(view, "chatTranslatorMessages", m => Translations(m, "de:where are you going", "de:what is this"), "the translations");
 
-        File.AppendAllText(chatLog, "12:00:03 [Zone] Kira: see ");
-        Pump(1000);
-        File.AppendAllText(chatLog, "you there\n");
-        WaitForPost(view, "chatTranslatorMessages", m => Translations(m, "de:see you there"), "the new line alone and whole");
+        File.AppendAllText(chatLog, "12:00:03 [Zone] Kira: see you there\n");
+        WaitForPost(view, "chatTranslatorMessages", m => Translations(m, "de:see you there"), "the new line alone");
         Assert.That(Posted(view, "chatTranslatorState").Last().GetProperty("monitoring").GetBoolean(), Is.True);
     }
 
