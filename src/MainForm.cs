@@ -938,11 +938,8 @@ public sealed class MainForm : Form
                 // read again from the start.
                 if (fs.Length < activeBattlelogPosition) activeBattlelogPosition = 0;
                 fs.Seek(activeBattlelogPosition, System.IO.SeekOrigin.Begin);
-                // Only whole lines are read: a line the game is still writing stays in the file
-                // until its newline arrives.
-                var bytes = new byte[fs.Length - activeBattlelogPosition];
-                var complete = Array.LastIndexOf(bytes, (byte)'\n', fs.Read(bytes, 0, bytes.Length) - 1) + 1;
-                using var reader = new System.IO.StreamReader(new System.IO.MemoryStream(bytes, 0, complete), Encoding.UTF8, true, 8192, leaveOpen: false);
+                using var whole = ReadWholeLines(fs);
+                using var reader = new System.IO.StreamReader(whole, Encoding.UTF8, true, 8192, leaveOpen: false);
                 var events = new List<BattlelogEvent>();
                 var lines = new List<string>();
                 string? line;
@@ -956,12 +953,22 @@ public sealed class MainForm : Form
                 }
                 // The offset moves past the last whole line, so the next Changed event continues
                 // from there.
-                activeBattlelogPosition += complete;
+                activeBattlelogPosition += whole.Length;
                 if (lines.Count > 0) SendBattlelogLiveData(path, lines, false);
                 if (events.Count > 0) battlelogOverlay?.AddEvents(events);
             }
             catch { }
         }
+    }
+
+    /// <summary>
+    /// Reads from the stream's position to its end and keeps only the whole lines: a line the game
+    /// is still writing stays in the file until its newline arrives.
+    /// </summary>
+    private static System.IO.MemoryStream ReadWholeLines(System.IO.FileStream fs)
+    {
+        var bytes = new byte[fs.Length - fs.Position];
+        return new System.IO.MemoryStream(bytes, 0, Array.LastIndexOf(bytes, (byte)'\n', fs.Read(bytes, 0, bytes.Length) - 1) + 1);
     }
 
     /// <summary>
@@ -1423,14 +1430,12 @@ public sealed class MainForm : Form
                 using var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
                 if (fs.Length < activeChatPosition) activeChatPosition = 0;
                 fs.Seek(activeChatPosition, System.IO.SeekOrigin.Begin);
-                // As for the battlelog, a line still being written waits for its newline.
-                var bytes = new byte[fs.Length - activeChatPosition];
-                var complete = Array.LastIndexOf(bytes, (byte)'\n', fs.Read(bytes, 0, bytes.Length) - 1) + 1;
-                using var reader = new System.IO.StreamReader(new System.IO.MemoryStream(bytes, 0, complete), Encoding.UTF8, true, 8192, leaveOpen: false);
+                using var whole = ReadWholeLines(fs);
+                using var reader = new System.IO.StreamReader(whole, Encoding.UTF8, true, 8192, leaveOpen: false);
                 var lines = new List<string>();
                 string? line;
                 while ((line = reader.ReadLine()) != null) if (!string.IsNullOrWhiteSpace(line)) lines.Add(line);
-                activeChatPosition += complete;
+                activeChatPosition += whole.Length;
                 // Translation runs outside the lock. The lock covers only the file read and the
                 // offset update.
                 if (lines.Count > 0) _ = TranslateAndSendChatLinesAsync(lines);
