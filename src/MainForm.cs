@@ -37,8 +37,6 @@ public sealed class MainForm : Form
     };
     private readonly SemaphoreSlim wikiBrowserLock = new(1, 1);
     private CoreWebView2Environment? webViewEnvironment;
-    private TaskCompletionSource<bool>? wikiNavigationTcs;
-    private string wikiBrowserOrigin = "";
 
     // Startup splash — shown until WebView2 + HTML are ready, then hidden.
     // Replaces the white flash that otherwise occurs during app launch.
@@ -245,15 +243,11 @@ public sealed class MainForm : Form
             // in a dialog.
             using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource)
                 ?? throw new InvalidOperationException("Embedded HTML resource not found.");
-            bool needsCopy = true;
-            if (needsCopy)
-            {
-                stream.Position = 0;
-                // FileMode.Create rewrites the page on every start, so the copy always matches the
-                // embedded one.
-                using var file = new System.IO.FileStream(htmlPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read, 64 * 1024, System.IO.FileOptions.Asynchronous | System.IO.FileOptions.SequentialScan);
+            stream.Position = 0;
+            // FileMode.Create rewrites the page on every start, so the copy always matches the
+            // embedded one.
+            using (var file = new System.IO.FileStream(htmlPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read, 64 * 1024, System.IO.FileOptions.Asynchronous | System.IO.FileOptions.SequentialScan))
                 await stream.CopyToAsync(file);
-            }
 
             var iconPath = System.IO.Path.Combine(appRoot, "STO_Keybind_Manager.ico");
             using (var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("STOKeybindManager.STO_Keybind_Manager.ico"))
@@ -352,7 +346,6 @@ public sealed class MainForm : Form
             await wikiWebView.EnsureCoreWebView2Async(webViewEnvironment);
             wikiWebView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             wikiWebView.CoreWebView2.Settings.AreDevToolsEnabled = false;
-            wikiWebView.CoreWebView2.NavigationCompleted += (_, _) => wikiNavigationTcs?.TrySetResult(true);
 
             // Only requests matching these two URL patterns raise WebResourceRequested. All other
             // requests from the page go out unchanged.
@@ -1484,23 +1477,23 @@ public sealed class MainForm : Form
         var text = line.Trim();
 
         // Native STO record: "[id,yyyyMMddTHHmmss,...,fields...]message".
-        var storahMatch = Regex.Match(
+        var recordMatch = Regex.Match(
             text,
             @"^\s*\[\s*\d+\s*,\s*(\d{8}T\d{6})\s*,\s*[^,\]]*\s*,\s*(.*?)\s*\]\s*(.*)$",
             RegexOptions.CultureInvariant);
-        if (storahMatch.Success)
+        if (recordMatch.Success)
         {
             var time = "";
             if (DateTime.TryParseExact(
-                storahMatch.Groups[1].Value,
+                recordMatch.Groups[1].Value,
                 "yyyyMMdd'T'HHmmss",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None,
                 out var timestamp))
                 time = timestamp.ToString("HH:mm:ss");
 
-            var fields = storahMatch.Groups[2].Value;
-            var message = storahMatch.Groups[3].Value.Trim();
+            var fields = recordMatch.Groups[2].Value;
+            var message = recordMatch.Groups[3].Value.Trim();
             if (string.IsNullOrWhiteSpace(message)) return null;
 
             // Sender comes from the first field, display name from the third, and channel type
@@ -1513,9 +1506,9 @@ public sealed class MainForm : Form
             // treated as chat.
             if (rawFields.Length < 2) return null;
 
-            var rawType = rawFields.Length >= 1 ? rawFields[0] : "";
+            var sender = rawFields.Length >= 1 ? rawFields[0] : "";
             var rawChannel = rawFields.Length >= 1 ? rawFields[rawFields.Length - 1] : "";
-            rawType = CleanStoSender(rawType);
+            sender = CleanStoSender(sender);
             rawChannel = CleanChatField(rawChannel);
             var displayName = rawFields.Length >= 3 ? CleanChatField(rawFields[2]) : "";
             if (string.IsNullOrWhiteSpace(displayName)) displayName = rawChannel;
@@ -1525,16 +1518,16 @@ public sealed class MainForm : Form
             // shown as chat.
             if (!TryMapStoRecordType(rawChannel, out category)) return null;
 
-            if (category == "SYSTEM") rawType = "System";
-            if (string.IsNullOrWhiteSpace(rawType))
-                rawType = category == "NPC" ? "NPC" : (category == "EMOTE" || category == "CHAT" ? "Unknown" : "System");
+            if (category == "SYSTEM") sender = "System";
+            if (string.IsNullOrWhiteSpace(sender))
+                sender = category == "NPC" ? "NPC" : (category == "EMOTE" || category == "CHAT" ? "Unknown" : "System");
 
             return new ChatMessage
             {
                 Time = time,
                 Channel = rawChannel,
                 ChannelName = displayName,
-                Sender = rawType,
+                Sender = sender,
                 Original = message,
                 Category = category
             };
