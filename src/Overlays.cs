@@ -194,7 +194,7 @@ namespace STOKeybindManager
 
         protected override void WndProc(ref Message m)
         {
-            const int WM_NCHITTEST = 0x84, HTCLIENT = 1, HTCAPTION = 2, HTBOTTOMRIGHT=17;
+            const int WM_NCHITTEST = 0x84, HTCLIENT = 1, HTBOTTOMRIGHT=17;
             if (m.Msg == WM_NCHITTEST)
             {
                 // Click-through bleibt vollständig durchlässig; sonst bestimmt der Cursor den Fensterzug.
@@ -438,7 +438,7 @@ window.chrome?.webview?.addEventListener('message',ev=>{const m=ev.data||{};if(m
 
         protected override void WndProc(ref Message m)
         {
-            const int WM_NCHITTEST = 0x84, HTCLIENT = 1, HTCAPTION = 2, HTBOTTOMRIGHT=17;
+            const int WM_NCHITTEST = 0x84, HTCLIENT = 1, HTBOTTOMRIGHT=17;
             if (m.Msg == WM_NCHITTEST)
             {
                 if (clickThrough) { m.Result = (IntPtr)(-1); return; }

@@ -1,5 +1,3 @@
-// Program.cs
-
 namespace STOKeybindManager;
 
 internal static class Program
